@@ -37,12 +37,15 @@ public class PluginTests
         Crafting.PathChestList.Add(chest);
     }
 
+    private static ItemDrop Item(string name) =>
+        new ItemDrop { m_itemData = { m_shared = { m_name = name } } };
+
     private static Recipe MakeRecipe(CraftingStation station, bool onlyOne = false) => new Recipe
     {
-        m_item = new ItemDrop { m_itemData = { m_shared = { m_name = "$item_club" } } },
+        m_item = Item("$item_club"),
         m_craftingStation = station,
         m_requireOnlyOneIngredient = onlyOne,
-        m_resources = new[] { new Piece.Requirement { m_resItem = new ItemDrop { m_itemData = { m_shared = { m_name = "$item_wood" } } }, m_amount = 10 } },
+        m_resources = new[] { new Piece.Requirement { m_resItem = Item("$item_wood"), m_amount = 10 } },
     };
 
     // Selects the recipe and writes its requirement row, as the game and TalmeVik do.
@@ -59,12 +62,16 @@ public class PluginTests
     [Fact]
     public void LoadingResolvesEveryTalmeVikMember()
     {
-        Assert.All(PatchFields.Where(field => typeof(MemberInfo).IsAssignableFrom(field.FieldType)), field => Assert.NotNull(field.GetValue(null)));
+        Assert.All(
+            PatchFields.Where(field => typeof(MemberInfo).IsAssignableFrom(field.FieldType)),
+            field => Assert.NotNull(field.GetValue(null))
+        );
     }
 
     [Fact]
     public void PathChestsCountOnlyForRecipesThatAllowThem()
     {
+        Assert.Equal("", Row(MakeRecipe(new CraftingStation())));
         Assert.Equal("", Row(MakeRecipe(new CraftingStation())));
         Assert.Equal(Crafting.NotUnlocked, Row(MakeRecipe(null)));
         Assert.Equal(1, Lines("Info"));
@@ -116,9 +123,15 @@ public class PluginTests
     private void FailTwice(Action trip, Action restore)
     {
         trip();
-        Row(MakeRecipe(new CraftingStation()));
-        Row(MakeRecipe(new CraftingStation()));
-        restore();
+        try
+        {
+            Row(MakeRecipe(new CraftingStation()));
+            Row(MakeRecipe(new CraftingStation()));
+        }
+        finally
+        {
+            restore();
+        }
         Assert.Equal(1, Lines("Error"));
     }
 
@@ -126,19 +139,28 @@ public class PluginTests
     public void EachPatchLogsItsFailureOnceThenLeavesTheOriginal()
     {
         MethodInfo countEverywhere = RecipeAwareChestCounterPatch.CountEverywhereMethod;
-        FailTwice(() => RecipeAwareChestCounterPatch.CountEverywhereMethod = null, () => RecipeAwareChestCounterPatch.CountEverywhereMethod = countEverywhere);
+        FailTwice(
+            () => RecipeAwareChestCounterPatch.CountEverywhereMethod = null,
+            () => RecipeAwareChestCounterPatch.CountEverywhereMethod = countEverywhere
+        );
         Assert.Equal("", Row(MakeRecipe(null)));
 
         _log.GetStringBuilder().Clear();
         _player.m_knownRecipes.Add("$item_club");
         Crafting.PathChestList.Clear();
         MethodInfo item = KnownRecipeRequirementReasonPatch.ItemMethod;
-        FailTwice(() => KnownRecipeRequirementReasonPatch.ItemMethod = null, () => KnownRecipeRequirementReasonPatch.ItemMethod = item);
+        FailTwice(
+            () => KnownRecipeRequirementReasonPatch.ItemMethod = null,
+            () => KnownRecipeRequirementReasonPatch.ItemMethod = item
+        );
         Assert.Equal(Crafting.NotUnlocked, Row(MakeRecipe(null)));
 
         _log.GetStringBuilder().Clear();
         FieldInfo dirty = RecipeCacheInvalidationPatch.DirtyField;
-        FailTwice(() => RecipeCacheInvalidationPatch.DirtyField = typeof(string).GetField(nameof(string.Empty)), () => RecipeCacheInvalidationPatch.DirtyField = dirty);
+        FailTwice(
+            () => RecipeCacheInvalidationPatch.DirtyField = typeof(string).GetField(nameof(string.Empty)),
+            () => RecipeCacheInvalidationPatch.DirtyField = dirty
+        );
         Crafting.CacheDirty = false;
         InventoryGui.SetRecipe(MakeRecipe(null));
         Assert.False(Crafting.CacheDirty);
