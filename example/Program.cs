@@ -7,11 +7,13 @@ using UnityEngine;
 
 static class Program
 {
-    static Recipe MakeRecipe(string item, CraftingStation station, string material, int amount) => new Recipe
+    static ItemDrop Item(string name) => new ItemDrop { m_itemData = { m_shared = { m_name = name } } };
+
+    static Recipe MakeRecipe(string item, CraftingStation station, int amount) => new Recipe
     {
-        m_item = new ItemDrop { m_itemData = { m_shared = { m_name = item } } },
+        m_item = Item(item),
         m_craftingStation = station,
-        m_resources = new[] { new Piece.Requirement { m_resItem = new ItemDrop { m_itemData = { m_shared = { m_name = material } } }, m_amount = amount } },
+        m_resources = new[] { new Piece.Requirement { m_resItem = Item("$item_wood"), m_amount = amount } },
     };
 
     static void Main()
@@ -31,9 +33,9 @@ static class Program
 
         Recipe[] recipes =
         {
-            MakeRecipe("$item_club", new CraftingStation(), "$item_wood", 10),
-            MakeRecipe("$item_torch", null, "$item_wood", 10),
-            MakeRecipe("$item_bow", null, "$item_wood", 10),
+            MakeRecipe("$item_club", new CraftingStation(), 10),
+            MakeRecipe("$item_torch", null, 10),
+            MakeRecipe("$item_bow", null, 10),
         };
         foreach (Recipe recipe in recipes)
         {

@@ -21,12 +21,15 @@ namespace TalmeVik
 
         public static string Missing => "Missing {1} {0}";
 
-        /// <summary>The nearby-material counter: the amount of an item in the chests on the player's path.</summary>
-        public static int CountNearby(Player player, string item) => CountEverywhere(player, item, PathChests(player)) - player.GetInventory().CountItems(item);
+        /// <summary>
+        /// The nearby-material counter: the amount of an item in the chests on the player's path.
+        /// </summary>
+        public static int CountNearby(Player player, string item) =>
+            CountEverywhere(player, item, PathChests(player)) - player.GetInventory().CountItems(item);
 
         /// <summary>
-        /// Writes the row's text: empty when the local player has every requirement at the quality from
-        /// the inventory plus the cached nearby amount, else the not-unlocked text.
+        /// Writes the row's text: empty when the local player has every requirement at the quality
+        /// from the inventory plus the cached nearby amount, else the not-unlocked text.
         /// </summary>
         public static void SetupRow(RequirementRow row, CraftingStation station, Recipe recipe, int quality)
         {
@@ -65,7 +68,8 @@ namespace TalmeVik
             return count;
         }
 
-        public static Inventory Pack(Player player) => Packs.TryGetValue(player, out Inventory pack) ? pack : null;
+        public static Inventory Pack(Player player) =>
+            Packs.TryGetValue(player, out Inventory pack) ? pack : null;
 
         /// <summary>An item's display name: its name without the "$item_" token prefix.</summary>
         public static string ItemDisplayName(string item) => item.Replace("$item_", "");
