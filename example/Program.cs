@@ -9,11 +9,11 @@ static class Program
 {
     static ItemDrop Item(string name) => new ItemDrop { m_itemData = { m_shared = { m_name = name } } };
 
-    static Recipe MakeRecipe(string item, CraftingStation station, int amount) => new Recipe
+    static Recipe MakeRecipe(string item, CraftingStation station) => new Recipe
     {
         m_item = Item(item),
         m_craftingStation = station,
-        m_resources = new[] { new Piece.Requirement { m_resItem = Item("$item_wood"), m_amount = amount } },
+        m_resources = new[] { new Piece.Requirement { m_resItem = Item("$item_wood"), m_amount = 10 } },
     };
 
     static void Main()
@@ -33,9 +33,9 @@ static class Program
 
         Recipe[] recipes =
         {
-            MakeRecipe("$item_club", new CraftingStation(), 10),
-            MakeRecipe("$item_torch", null, 10),
-            MakeRecipe("$item_bow", null, 10),
+            MakeRecipe("$item_club", new CraftingStation()),
+            MakeRecipe("$item_torch", null),
+            MakeRecipe("$item_bow", null),
         };
         foreach (Recipe recipe in recipes)
         {
