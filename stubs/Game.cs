@@ -54,14 +54,10 @@ public class Piece
     {
         public ItemDrop m_resItem;
         public int m_amount;
-        public int m_amountPerLevel;
         public bool m_upgraderResource;
 
-        /// <summary>
-        /// The amount at a quality level: the base amount, plus the per-level amount for each level
-        /// above 1.
-        /// </summary>
-        public int GetAmount(int qualityLevel) => m_amount + (qualityLevel - 1) * m_amountPerLevel;
+        /// <summary>The amount at a quality level: the base amount for each level.</summary>
+        public int GetAmount(int qualityLevel) => m_amount * qualityLevel;
     }
 }
 
