@@ -139,7 +139,7 @@ namespace ChilloutTalmeVikIntegration
         internal static FieldInfo RowSubField;
         internal static PropertyInfo NotUnlockedProperty;
         internal static PropertyInfo MissingProperty;
-        internal static MethodInfo ItemMethod;
+        internal static MethodInfo ItemDisplayNameMethod;
         internal static MethodInfo PackMethod;
         private static bool _logged;
         private static bool _failed;
@@ -261,7 +261,7 @@ namespace ChilloutTalmeVikIntegration
                         null,
                         null
                     ) as string;
-                    string displayItem = ItemMethod.Invoke(
+                    string displayItem = ItemDisplayNameMethod.Invoke(
                         null,
                         new object[] { item }
                     ) as string;

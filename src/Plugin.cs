@@ -41,7 +41,10 @@ namespace ChilloutTalmeVikIntegration
                 "NotUnlocked"
             );
             KnownRecipeRequirementReasonPatch.MissingProperty = AccessTools.Property(crafting, "Missing");
-            KnownRecipeRequirementReasonPatch.ItemMethod = AccessTools.Method(crafting, "ItemDisplayName");
+            KnownRecipeRequirementReasonPatch.ItemDisplayNameMethod = AccessTools.Method(
+                crafting,
+                "ItemDisplayName"
+            );
             KnownRecipeRequirementReasonPatch.PackMethod = AccessTools.Method(crafting, "Pack");
             RecipeCacheInvalidationPatch.DirtyField = AccessTools.Field(crafting, "CacheDirty");
 

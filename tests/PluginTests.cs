@@ -148,10 +148,10 @@ public class PluginTests
         _log.GetStringBuilder().Clear();
         _player.m_knownRecipes.Add("$item_club");
         Crafting.PathChestList.Clear();
-        MethodInfo item = KnownRecipeRequirementReasonPatch.ItemMethod;
+        MethodInfo item = KnownRecipeRequirementReasonPatch.ItemDisplayNameMethod;
         FailTwice(
-            () => KnownRecipeRequirementReasonPatch.ItemMethod = null,
-            () => KnownRecipeRequirementReasonPatch.ItemMethod = item
+            () => KnownRecipeRequirementReasonPatch.ItemDisplayNameMethod = null,
+            () => KnownRecipeRequirementReasonPatch.ItemDisplayNameMethod = item
         );
         Assert.Equal(Crafting.NotUnlocked, Row(MakeRecipe(null)));
 
