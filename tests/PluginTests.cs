@@ -148,10 +148,10 @@ public class PluginTests
         _log.GetStringBuilder().Clear();
         _player.m_knownRecipes.Add("$item_club");
         Crafting.PathChestList.Clear();
-        MethodInfo item = KnownRecipeRequirementReasonPatch.ItemDisplayNameMethod;
+        MethodInfo itemDisplayName = KnownRecipeRequirementReasonPatch.ItemDisplayNameMethod;
         FailTwice(
             () => KnownRecipeRequirementReasonPatch.ItemDisplayNameMethod = null,
-            () => KnownRecipeRequirementReasonPatch.ItemDisplayNameMethod = item
+            () => KnownRecipeRequirementReasonPatch.ItemDisplayNameMethod = itemDisplayName
         );
         Assert.Equal(Crafting.NotUnlocked, Row(MakeRecipe(null)));
 
